@@ -13,6 +13,9 @@ using System.Windows.Forms.Integration;
 
 namespace ClassSpeaker
 {
+    /// The desktop board as ReceiverForm holds it.
+    public interface IBoardWindow { bool IsDisposed { get; } void Show(); void Close(); void UpdateData(BoardData value); }
+
     /// A wide glass board anchored to the right side of the display.
     public sealed class GlassBoardWindow : IBoardWindow { readonly Window window; readonly Action<Rectangle,bool> remember; readonly DispatcherTimer clock=new DispatcherTimer(); readonly Grid layout=new Grid(); readonly TextBlock title=new TextBlock(),date=new TextBlock(),time=new TextBlock(),countdown=new TextBlock(),slogan=new TextBlock(); readonly Button pin=new Button(); readonly WrapPanel subjects=new WrapPanel(); readonly Border cheerCard; Border homeworkCard; readonly TextBlock reminders=new TextBlock(),schedule=new TextBlock(); readonly Border shell=new Border(); readonly Grid cheerContent=new Grid(); string renderedContent=""; BoardData data; bool geometryDirty;
 string ink="#503D49",muted="#886578",accent="#A0577A",cardFill="#50FFFFFF",cardBorder="#A0FFFFFF",background="#FFF5F9",endBackground="#F4DCE9"; static readonly Dictionary<string,BitmapSource> cheerImages=new Dictionary<string,BitmapSource>();
