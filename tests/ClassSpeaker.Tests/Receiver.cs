@@ -33,6 +33,10 @@ namespace ClassSpeaker.Tests
         public T Field<T>(string name) { return (T)typeof(ReceiverForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form); }
         public void Click(string text) { Form.Controls.OfType<Button>().First(b => b.Text == text).PerformClick(); }
 
+        public Overlay[] Overlays { get { return Application.OpenForms.OfType<Overlay>().ToArray(); } }
+        public string[] Receipts(string id) { return Bench.Receipts.Where(x => (string)x["noticeId"] == id).Select(x => (string)x["status"]).ToArray(); }
+        public void Notice(string id, string fields) { Bench.Send("notice", "{\"id\":\"" + id + "\",\"text\":\"通知" + id + "\"," + fields + "}"); }
+
         public void Pair(string address, string code)
         {
             Field<TextBox>("address").Text = address; Field<TextBox>("code").Text = code;
