@@ -148,7 +148,7 @@ namespace ClassSpeaker
                 UpdateBoardWindow(); Flush();
                 if (heartbeatBusy || string.IsNullOrEmpty(cfg.token)) return;
                 heartbeatBusy = true;
-                try { string token = cfg.token, origin = cfg.origin; string body = await Task.Run(() => Api("/api/receiver/heartbeat", new { }, token, origin)); if (cfg.token == token && cfg.origin == origin) { Dictionary<string, object> nextBoard = Json.Read<Dictionary<string, object>>(body); ApplyRoomBoard((Dictionary<string, object>)nextBoard["room"]); SetStatus("已连接 · " + cfg.room); } }
+                try { string token = cfg.token, origin = cfg.origin; string body = await Task.Run(() => Api("/api/receiver/heartbeat", new { }, token, origin)); if (heartbeat.Enabled && cfg.token == token && cfg.origin == origin) { Dictionary<string, object> nextBoard = Json.Read<Dictionary<string, object>>(body); ApplyRoomBoard((Dictionary<string, object>)nextBoard["room"]); SetStatus("已连接 · " + cfg.room); } }
                 catch (Exception ex) { SetStatus(ex.Message); }
                 finally { heartbeatBusy = false; }
             };
@@ -280,6 +280,7 @@ namespace ClassSpeaker
         {
             if (connection != null) connection.Cancel();
             connection = new CancellationTokenSource(); CancellationToken cancel = connection.Token; string token = cfg.token, origin = cfg.origin;
+            heartbeat.Start();
             SetStatus("正在连接 · " + cfg.room);
             Task.Run(async delegate
             {
@@ -332,7 +333,7 @@ namespace ClassSpeaker
                 {
                     connection.Cancel(); Finish(); queue.Clear();
                     if (boardWindow != null) { boardWindow.Close(); boardWindow = null; }
-                    if (kind == "unpaired") { cfg.token = ""; Save(); }
+                    if (kind == "unpaired") { cfg.token = ""; Save(); } else heartbeat.Stop();
                     SetStatus(kind == "unpaired" ? "工作台已解绑，请重新配对" : "其他接收端已连接，请保留一个接收端"); return;
                 }
                 if (kind == "cancel") { foreach (object id in (System.Collections.IEnumerable)d["noticeIds"]) Cancel(id.ToString(), false, null); return; }

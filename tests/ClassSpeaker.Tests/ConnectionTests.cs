@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace ClassSpeaker.Tests
@@ -24,18 +25,32 @@ namespace ClassSpeaker.Tests
         }
 
         [Fact]
-        public void BoardArrivesByEventAndByHeartbeat()
+        public void BoardArrivesByEventAndByHeartbeatUntilTheSessionIsReplaced()
         {
             using (Receiver r = new Receiver())
             {
+                r.Field<System.Windows.Forms.Timer>("heartbeat").Interval = 300;
                 r.Paired();
                 r.Bench.Send("board", "{\"enabled\":false,\"title\":\"周五大扫除\"}");
                 r.WaitFor(() => r.Saved.boardData.title == "周五大扫除");
+                SetBoardWithoutEvent(r, "明天春游");
+                r.WaitFor(() => r.Saved.boardData.title == "明天春游");
                 r.Bench.Send("session-replaced", "{}");
                 r.WaitFor(() => r.Status == "其他接收端已连接，请保留一个接收端");
-                r.Bench.Send("board", "{\"enabled\":false,\"title\":\"明天春游\"}");
-                r.WaitFor(() => r.Saved.boardData.title == "明天春游", 15);
+                SetBoardWithoutEvent(r, "下周考试");
+                DateTime until = DateTime.UtcNow.AddSeconds(2);
+                while (DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Assert.Equal("其他接收端已连接，请保留一个接收端", r.Status);
+                Assert.Equal("明天春游", r.Saved.boardData.title);
+                r.Paired();
+                SetBoardWithoutEvent(r, "期末复习");
+                r.WaitFor(() => r.Saved.boardData.title == "期末复习");
             }
+        }
+
+        static void SetBoardWithoutEvent(Receiver r, string title)
+        {
+            typeof(Workbench).GetField("board", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(r.Bench, new System.Collections.Generic.Dictionary<string, object> { { "enabled", false }, { "title", title } });
         }
 
         [Fact]
