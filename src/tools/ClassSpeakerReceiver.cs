@@ -148,7 +148,7 @@ namespace ClassSpeaker
                 UpdateBoardWindow(); Flush();
                 if (heartbeatBusy || string.IsNullOrEmpty(cfg.token)) return;
                 heartbeatBusy = true;
-                try { string token = cfg.token, origin = cfg.origin; string body = await Task.Run(() => Api("/api/receiver/heartbeat", new { }, token, origin)); if (heartbeat.Enabled && cfg.token == token && cfg.origin == origin) { Dictionary<string, object> nextBoard = Json.Read<Dictionary<string, object>>(body); ApplyRoomBoard((Dictionary<string, object>)nextBoard["room"]); SetStatus("已连接 · " + cfg.room); } }
+                try { string token = cfg.token, origin = cfg.origin; string body = await Task.Run(() => Api("/api/receiver/heartbeat", new { }, token, origin)); if (heartbeat.Enabled && cfg.token == token && cfg.origin == origin) { Dictionary<string, object> reply = Json.Read<Dictionary<string, object>>(body); ApplyRoomBoard((Dictionary<string, object>)reply["room"]); SetStatus("已连接 · " + cfg.room); } }
                 catch (Exception ex) { SetStatus(ex.Message); }
                 finally { heartbeatBusy = false; }
             };
